@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Text;
@@ -38,7 +39,7 @@ namespace Torvoza.Common.Dal
             foreach (DataColumn column in dt.Columns)
             {
                 string separator = column.Ordinal == 0 ? "" : ",";
-                definitions.Append(separator + "[" + column.ColumnName + "] " + SqlType(column.DataType) + " NULL");
+                definitions.Append(separator + "[" + column.ColumnName + "] " + ColumnType(column).SqlType + " NULL");
                 columns.Append(separator + "[" + column.ColumnName + "]");
                 values.Append(separator + "@P" + column.Ordinal);
             }
@@ -47,52 +48,45 @@ namespace Torvoza.Common.Dal
                 cmd.Connection = conn;
                 cmd.ExecuteNonQuery();
             }
-            string insertSql = "INSERT INTO " + tableName + " (" + columns + ") VALUES (" + values + ")";
-            foreach (DataRow row in dt.Rows)
+            // One insert command serves every row; only its parameter values change.
+            using (DbCommand cmd = db.GetSqlStringCommand("INSERT INTO " + tableName + " (" + columns + ") VALUES (" + values + ")"))
             {
-                if (row.RowState == DataRowState.Deleted)
+                foreach (DataColumn column in dt.Columns)
                 {
-                    continue;
+                    db.AddInParameter(cmd, "P" + column.Ordinal, ColumnType(column).DbType, null);
                 }
-                using (DbCommand cmd = db.GetSqlStringCommand(insertSql))
+                cmd.Connection = conn;
+                foreach (DataRow row in dt.Rows)
                 {
+                    if (row.RowState == DataRowState.Deleted)
+                    {
+                        continue;
+                    }
                     foreach (DataColumn column in dt.Columns)
                     {
-                        db.AddInParameter(cmd, "P" + column.Ordinal, DbTypeOf(column.DataType), row[column]);
+                        cmd.Parameters[column.Ordinal].Value = row[column];
                     }
-                    cmd.Connection = conn;
                     cmd.ExecuteNonQuery();
                 }
             }
             return tableName;
         }
 
-        private static string SqlType(Type type)
+        // The SQL Server column type and parameter type of each DataColumn type; other types are text.
+        private static readonly Dictionary<Type, (string SqlType, DbType DbType)> ColumnTypes = new Dictionary<Type, (string, DbType)>
         {
-            switch (Type.GetTypeCode(type))
-            {
-                case TypeCode.Int32: return "int";
-                case TypeCode.Int64: return "bigint";
-                case TypeCode.Decimal: return "decimal(18,4)";
-                case TypeCode.Double: return "float";
-                case TypeCode.Boolean: return "bit";
-                case TypeCode.DateTime: return "datetime";
-                default: return type == typeof(Guid) ? "uniqueidentifier" : "nvarchar(4000)";
-            }
-        }
+            { typeof(int), ("int", DbType.Int32) },
+            { typeof(long), ("bigint", DbType.Int64) },
+            { typeof(decimal), ("decimal(18,4)", DbType.Decimal) },
+            { typeof(double), ("float", DbType.Double) },
+            { typeof(bool), ("bit", DbType.Boolean) },
+            { typeof(DateTime), ("datetime", DbType.DateTime) },
+            { typeof(Guid), ("uniqueidentifier", DbType.Guid) },
+        };
 
-        private static DbType DbTypeOf(Type type)
+        private static (string SqlType, DbType DbType) ColumnType(DataColumn column)
         {
-            switch (Type.GetTypeCode(type))
-            {
-                case TypeCode.Int32: return DbType.Int32;
-                case TypeCode.Int64: return DbType.Int64;
-                case TypeCode.Decimal: return DbType.Decimal;
-                case TypeCode.Double: return DbType.Double;
-                case TypeCode.Boolean: return DbType.Boolean;
-                case TypeCode.DateTime: return DbType.DateTime;
-                default: return type == typeof(Guid) ? DbType.Guid : DbType.String;
-            }
+            return ColumnTypes.TryGetValue(column.DataType, out var type) ? type : ("nvarchar(4000)", DbType.String);
         }
     }
 }
