@@ -40,7 +40,7 @@ namespace Torvoza.Kingshop.NewDal
 					sbSql.AppendLine(" WHERE A.SuiteID = @SuiteID ");					
 					sbSql.AppendLine(" ORDER BY A.SuiteID ASC, A.SuiteName ASC");
 
-                    //3.5	USP_KS2_Suite_Select_ByID	根据套件编号获取套件信息
+                    //USP_KS2_Suite_Select_ByID	根据套件编号获取套件信息
                     sbSql.AppendLine("SELECT A.ID,A.SuiteID,B.BarCode,B.Goods_no,C.Goods_name,D.ColorID,D.Color,B.Long,B.Size,A.Quantity,A.Amount");
                     sbSql.AppendLine("FROM KS2_SuiteGoods A");
                     sbSql.AppendLine("LEFT JOIN BarCode B ON A.Barcode = B.BarCode");
@@ -182,7 +182,7 @@ namespace Torvoza.Kingshop.NewDal
 
                     trans = conn.BeginTransaction();
 
-                    //3.1往KS2_Suite表里插入数据
+                    //往KS2_Suite表里插入数据
                     if (isModify)
                     {
                         // On modify, only the row for suiteID is updated, and only SuiteName and
@@ -218,7 +218,7 @@ namespace Torvoza.Kingshop.NewDal
                         }
                     }                            
 
-                    //3.2往KS2_SuiteGoods表里插入数据
+                    //往KS2_SuiteGoods表里插入数据
                     sbSql.Clear();
                     // The items are replaced, not merged: all existing items for the bundle are
                     // deleted and then reinserted with new GUID IDs. So item IDs change on every
@@ -235,7 +235,7 @@ namespace Torvoza.Kingshop.NewDal
                         cmd.ExecuteNonQuery();
                     }
 
-                    //3.3往往KS2_SuiteOnlineUpdateStock表里插入数据
+                    //往KS2_SuiteOnlineUpdateStock表里插入数据
                     //此表主要用于普通的同步更新库存时,排除掉仓库库存不需要同步的客户
                     sbSql.Clear();
                     // The store settings are replaced in the same way, by deleting and then
@@ -353,7 +353,7 @@ namespace Torvoza.Kingshop.NewDal
 
                     trans = conn.BeginTransaction();
 
-                    //3.1往KS2_Suite表里插入数据
+                    //往KS2_Suite表里插入数据
                     //修改
                     sbSql.Length = 0;
                     // Existing bundles are updated first. The INSERT that follows then adds only
@@ -377,7 +377,7 @@ namespace Torvoza.Kingshop.NewDal
                         cmd.ExecuteNonQuery();
                     }
 
-                    //3.2往KS2_SuiteGoods表里插入数据
+                    //往KS2_SuiteGoods表里插入数据
                     sbSql.Clear();
                     // All items are deleted for every bundle in the import's header table, and
                     // then every row from the item temp table is inserted. An item row whose
