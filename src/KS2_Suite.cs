@@ -93,7 +93,6 @@ namespace Torvoza.Kingshop.NewDal
         /// <returns></returns>
         public Result DeleteByID(string suiteID, string userNo)
         {
-            int result = 0;
             Database db = DatabaseService.NewDatabase();
             DbTransaction trans = null;
             StringBuilder sbSql = new StringBuilder();
@@ -129,9 +128,8 @@ namespace Torvoza.Kingshop.NewDal
                         db.AddInParameter(cmd, "SuiteID", DbType.AnsiString, suiteID);
                         cmd.Connection = conn;
                         cmd.Transaction = trans;
-                        // The affected row count is kept but not returned. The method returns an
-                        // empty Result even when no bundle had this ID.
-                        result = cmd.ExecuteNonQuery();
+                        // The method returns an empty Result even when no bundle had this ID.
+                        cmd.ExecuteNonQuery();
                     }
                     trans.Commit();
 
